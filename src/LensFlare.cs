@@ -299,9 +299,9 @@ namespace LensFlare
                     return;
 
                 // PixelCount over testArea (80*80 = 6400, the full test quad) gives the visible
-                // fraction; doubling it means the light reaches full strength once half the quad
-                // passes the depth test. Example: 3200 pixels gives 0.5 * 2 = 1.0.
-                occlusionAlpha = Math.Min((float)(occlusionTest.PixelCount/testArea),1.0f) * 2.0f;
+                // fraction; doubling it, capped at 1, means the light reaches full strength once half
+                // the quad passes the depth test. Example: 3200 pixels gives 0.5 * 2 = 1.0.
+                occlusionAlpha = Math.Min((float)(occlusionTest.PixelCount/testArea) * 2.0f,1.0f);
             }
 
             // The test quad is drawn at depth 0.5 with the default depth state, so pixels hidden

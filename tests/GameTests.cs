@@ -144,7 +144,7 @@ namespace LensFlare.Tests
             {
                 game.Frames(4, 600, 150);
                 Assert.Equal(new Color(255, 255, 255), game.Pixel(600, 150));
-                Assert.Equal(2.0f, game.Field<float>("occlusionAlpha"));
+                Assert.Equal(1.0f, game.Field<float>("occlusionAlpha"));
 
                 game.Frames(4, 150, 400);
                 Assert.True(game.Pixel(150, 400).R < 100, game.Pixel(150, 400).ToString());
