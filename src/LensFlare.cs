@@ -301,7 +301,7 @@ namespace LensFlare
                 // PixelCount over testArea (80*80 = 6400, the full test quad) gives the visible
                 // fraction; doubling it, capped at 1, means the light reaches full strength once half
                 // the quad passes the depth test. Example: 3200 pixels gives 0.5 * 2 = 1.0.
-                occlusionAlpha = Math.Min((float)(occlusionTest.PixelCount/testArea) * 2.0f,1.0f);
+                occlusionAlpha = Math.Min(occlusionTest.PixelCount/testArea * 2.0f,1.0f);
             }
 
             // The test quad is drawn at depth 0.5 with the default depth state, so pixels hidden
@@ -364,7 +364,7 @@ namespace LensFlare
 
             //blend our light maps...
             spriteBatch.Begin(SpriteSortMode.BackToFront, blendState, null, null, null);
-            spriteBatch.Draw((Texture2D)lightsTarget, new Rectangle(0, 0, SCREENWIDTH, SCREENHEIGHT),
+            spriteBatch.Draw(lightsTarget, new Rectangle(0, 0, SCREENWIDTH, SCREENHEIGHT),
                 Color.White);
             spriteBatch.End();
 
@@ -386,7 +386,7 @@ namespace LensFlare
                 Color renderColor;
                 do
                 {
-                    renderColor = flares[i].color * (float)occlusionAlpha;
+                    renderColor = flares[i].color * occlusionAlpha;
                     spriteBatch.Draw(fxTexture,
                                     flares[i].pos,
                                     flares[i].rect,
