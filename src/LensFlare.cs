@@ -241,14 +241,12 @@ namespace LensFlare
                 if (i + 1 == num_flares)
                     flares[i].rot += MathHelper.PiOver2;
                 flares[i].color = lightColor;
-                Vector2 particle_vector = vector_to_mouse / 300;
-                Vector2 particle_vector2 = vector_to_mouse / 450;
                 // Alpha drops as the mouse leaves the centre: 255 at the centre, 0 at 300 pixels
                 // away (450 for flare 2). Example: 150 pixels gives 255 - 255 * 0.25, about 191.
                 if (i != 2)
-                    flares[i].color.A = (byte)MathHelper.Clamp(255 - 255 * particle_vector.LengthSquared(), 0, 255);
+                    flares[i].color.A = (byte)MathHelper.Clamp(255 - 255 * (vector_to_mouse / 300).LengthSquared(), 0, 255);
                 else
-                    flares[i].color.A = (byte)MathHelper.Clamp(255 - 255 * particle_vector2.LengthSquared(), 0, 255);
+                    flares[i].color.A = (byte)MathHelper.Clamp(255 - 255 * (vector_to_mouse / 450).LengthSquared(), 0, 255);
                 i++;
             }
             while (i < num_flares);
@@ -383,14 +381,12 @@ namespace LensFlare
 
                 //lens flares
                 int i = 0;
-                Color renderColor;
                 do
                 {
-                    renderColor = flares[i].color * occlusionAlpha;
                     spriteBatch.Draw(fxTexture,
                                     flares[i].pos,
                                     flares[i].rect,
-                                    renderColor,
+                                    flares[i].color * occlusionAlpha,
                                     flares[i].rot, 
                                     flares[i].origin, 
                                     flares[i].scale+(light_scale/10),
