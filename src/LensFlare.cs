@@ -282,8 +282,8 @@ namespace LensFlare
         {
             // Once the mouse is more than testSize beyond the 800x600 screen, no query is issued
             // and the light and flares are hidden.
-            if (mosV.X < 0 - testSize || mosV.X > 800 + testSize ||
-                mosV.Y < 0 - testSize || mosV.Y > 600 + testSize)
+            if (mosV.X < 0 - testSize || mosV.X > SCREENWIDTH + testSize ||
+                mosV.Y < 0 - testSize || mosV.Y > SCREENHEIGHT + testSize)
             {
                 lightVisible = false;
                 return;
