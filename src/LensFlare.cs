@@ -196,10 +196,7 @@ namespace LensFlare
             mosV = new Vector2(mos.X, mos.Y);
 
             // ignore_escape suppresses exit until Escape has been released, which clears it below.
-            if (ignore_escape || !KeyPressed(Keys.Escape))
-            {
-            } 
-            else
+            if (!ignore_escape && KeyPressed(Keys.Escape))
                 Exit();
 
             if (kb.IsKeyUp(Keys.Escape))
